@@ -1,5 +1,6 @@
 using Ctc.Palplus.Integration.Driver.Activities;
 using Ctc.Palplus.Integration.Driver.Entities;
+using JaldaVo.PAL3;
 using System;
 
 namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
