@@ -158,12 +158,13 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
 
         /// <summary>
         /// Registers SQLite in the provider table once per process, before any lookup by
-        /// DbProviderFactories; running it twice would add a duplicate row.
+        /// DbProviderFactories, unless the configuration already registers it.
         /// </summary>
         static DBTaskBase()     // add another missing entry in machine.config file
         {
             var machineConf = (DataSet)ConfigurationManager.GetSection("system.data");
-            machineConf.Tables[0].Rows.Add(new object[]{ "SQLite", "SQLlite database", SQLiteInvariantName, typeof(SQLiteFactory).AssemblyQualifiedName });
+            if (!machineConf.Tables[0].Rows.Cast<DataRow>().Any(someRow => $"{someRow[2]}" == SQLiteInvariantName))
+                machineConf.Tables[0].Rows.Add(new object[]{ "SQLite", "SQLlite database", SQLiteInvariantName, typeof(SQLiteFactory).AssemblyQualifiedName });
         }
 
 
@@ -242,16 +243,17 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
                 throw new FactoryNotAvailableException(provInvariantName, exc);
             }
 
-            connection.ConnectionString = AmendConnectionString(provInfo);
-            // Passwords are masked before tracing; e.g. "Pwd=abc;Server=x" becomes
-            // "Pwd=***;Server=x".
-            Trace("Connection string is '" + HideSecrets(connection.ConnectionString));
             try
             {
+                connection.ConnectionString = AmendConnectionString(provInfo);
+                // Passwords are masked before tracing; e.g. "Pwd=abc;Server=x" becomes
+                // "Pwd=***;Server=x".
+                Trace("Connection string is '" + HideSecrets(connection.ConnectionString));
                 connection.Open();
             }
             catch (OdbcException exc)
             {
+                connection.Dispose();
                 // Driver manager errors mean the ODBC driver itself is unavailable and are
                 // reported like a missing factory; other ODBC errors are rethrown with their
                 // original stack trace.
@@ -259,6 +261,11 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
                     throw new FactoryNotAvailableException(provInvariantName, exc);
                 else
                     ExceptionDispatchInfo.Capture(exc).Throw();
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
             }
 
             // Recorded only after a successful Open, so failures are retried at the next
