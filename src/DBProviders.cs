@@ -59,7 +59,7 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
             List<ProviderInfo> results = new List<ProviderInfo>();
 
             // NOTE: DbProviderFactories.GetFactoryClasses() re-runs the search for factories instead of just returning the cached info, as the docs say
-            // Skipping the re-run for performance reasons, as the factories won't be modified by programs (or will they0?). Also avoids trouble with assemblies
+            // Skipping the re-run for performance reasons, as the factories won't be modified by programs (or will they?). Also avoids trouble with assemblies
             // that contain more than one type that implements a factory, however we lose flexibilty in case a factory throws an exception in its Create... member.
             foreach (DataRow factory in DbProviderFactories.GetFactoryClasses().Rows)
             {
@@ -300,7 +300,7 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
                 return this.Connection;
         }
 
-        private (string provIvariantName, DBProviderAttribute.ProviderInfo provInfo) GetProviderInfo()
+        private (string provInvariantName, DBProviderAttribute.ProviderInfo provInfo) GetProviderInfo()
         {
             var compatibleProv = FindProvider();
             if (compatibleProv != null)

@@ -217,10 +217,10 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
                 // change.
                 var namesToRemove = propsToCheck.Except(nameList).ToArray();
 
-                var mayRoleCallNamesToAdd = nameList.Except(propsToCheck);
+                var namesToAdd = nameList.Except(propsToCheck);
                 mFakeProperties.RemoveAll(someTuple => namesToRemove.Contains(someTuple.Name));
                 // New parameters start with a null value and string type, appended in list order.
-                mFakeProperties.AddRange(mayRoleCallNamesToAdd.Select(someName => new NameValuePair { Name = someName, DataType = typeof(string) }));
+                mFakeProperties.AddRange(namesToAdd.Select(someName => new NameValuePair { Name = someName, DataType = typeof(string) }));
 
                 TypeDescriptor.Refresh(mContainer);
             }

@@ -46,16 +46,16 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
 
 		Action GetExecuteFor( ITaskInfo someTask )
 		{
-			var theISingleTask = someTask.PluginTask;
+			var pluginTask = someTask.PluginTask;
 			// Without a plugin task object, the public method named Execute is found by
 			// reflection; exceptions arrive wrapped in TargetInvocationException.
-			if ( theISingleTask == null )
+			if ( pluginTask == null )
 			{
 				var execMethod = someTask.Task.GetType().GetMethod( "Execute" );
 				return new Action( () => execMethod.Invoke( someTask.Task, null ) );
 			}
 
-			return theISingleTask.Execute;
+			return pluginTask.Execute;
 		}
 
 		public string GetTaskAction() => $"Squeezing tasks {mSqueezedTasksDesc} together.";
