@@ -40,7 +40,7 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
 
         private int GetMySortPriority()
         {
-            return (System.ComponentModel.TypeDescriptor.GetAttributes(this, true).OfType<SortPriorityAttribute>().FirstOrDefault())?.Priority ?? 0;
+            return TypeDescriptor.GetAttributes(this, true).OfType<SortPriorityAttribute>().FirstOrDefault()?.Priority ?? 0;
         }
 
         [DynamicPropertyMaster]

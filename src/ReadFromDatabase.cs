@@ -160,10 +160,8 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
 
 				int dataRow = currRow++;
 				int column = 0; 
-				foreach (var row2 in row)
+				foreach (var (name, value) in row)
 				{
-					string name = row2.Name;
-					string value = row2.Value;
 					if ( headerRow.HasValue )
 						sheet.Cells[ headerRow.Value, column ].SetValueAsText( name );
 
@@ -211,10 +209,8 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
 					foreach ( var someResult in mResults )
 					{
 						resCounter++;
-						foreach ( var someInfo in someResult )
+						foreach ( var (someName, someValue) in someResult )
 						{
-							var someName = someInfo.Name;
-							var someValue = someInfo.Value;
 							// Columns of the first row appear twice: once by plain name and once
 							// with suffix _1; later rows only get _2, _3 and so on. E.g. column
 							// Area in two rows gives Area, Area_1, Area_2.

@@ -52,7 +52,7 @@ namespace JaldaVo.Chronos.Plugin.AdvancedToolkit
 			if ( pluginTask == null )
 			{
 				var execMethod = someTask.Task.GetType().GetMethod( "Execute" );
-				return new Action( () => execMethod.Invoke( someTask.Task, null ) );
+				return () => execMethod.Invoke( someTask.Task, null );
 			}
 
 			return pluginTask.Execute;
